@@ -67,7 +67,7 @@ namespace StubInstallerV3.MSIUninstaller.System
             return result;
         }
 
-        public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow)
+        public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow = 0)
         {
             int num = 0;
             int lpType = 0;
