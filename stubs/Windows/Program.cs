@@ -1,0 +1,28 @@
+// Stand-in for the Windows PC, not Windows itself: runs a .NET Framework program's Main under Mono
+// with the parts of Windows that Mono lacks on Linux patched in (WindowsPatches), and answers the
+// commands such a program starts through cmd (Cmd). The working folder stands for the PC's disk.
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Windows
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("usage: mono Windows.exe PROGRAM.exe ARGS...  |  cmd /C COMMAND");
+                return 2;
+            }
+            if (args[0] == "cmd")
+                return Cmd.Run(args.Skip(1).ToArray());
+
+            // .NET Framework names a program's domain after its file name
+            var domain = AppDomain.CreateDomain(Path.GetFileName(args[0]));
+            domain.DoCallBack(WindowsPatches.Apply);
+            return domain.ExecuteAssembly(Path.GetFullPath(args[0]), args.Skip(1).ToArray());
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace StubInstaller.Tests
+{
+    // A fresh Windows PC on the stand-in: its own working folder (the PC's disk), machine registry
+    // and HKCU, with the program started through the Windows stand-in as users start it.
+    public sealed class Pc : IDisposable
+    {
+        public static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Pc).Assembly.CodeBase).LocalPath);
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "pc-" + Guid.NewGuid().ToString("N"));
+
+        public Pc()
+        {
+            Directory.CreateDirectory(Folder);
+        }
+
+        public string OnDisk(string name) => Path.Combine(Folder, name);
+
+        public string Run(params string[] args) => RunAs("StubInstaller.exe", args);
+
+        public string RunAs(string fileName, params string[] args)
+        {
+            File.Copy(Path.Combine(Bin, "StubInstaller.exe"), OnDisk(fileName), true);
+            return Start("mono", new[] { Path.Combine(Bin, "Windows.exe"), OnDisk(fileName) }.Concat(args).ToArray());
+        }
+
+        public string Start(string program, params string[] args)
+        {
+            var info = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "'" + a.Replace("'", @"'\''") + "'")))
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["PATH"] = Bin + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = OnDisk("registry");
+            info.EnvironmentVariables["HOME"] = OnDisk("home");
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output + error.Result;
+            }
+        }
+
+        // a registry key as Mono keeps it: HKLM, HKCR and HKU under MONO_REGISTRY_PATH, HKCU under HOME
+        private string KeyFile(string key)
+        {
+            var parts = key.Split('\\');
+            var hive = parts[0] switch
+            {
+                "HKLM" => OnDisk(@"registry/LocalMachine"),
+                "HKCR" => OnDisk(@"registry/ClassesRoot"),
+                "HKU" => OnDisk(@"registry/Users"),
+                _ => OnDisk(@"home/.mono/registry/CurrentUser"),
+            };
+            return Path.Combine(new[] { hive }.Concat(parts.Skip(1).Select(p => p.ToLowerInvariant())).Concat(new[] { "values.xml" }).ToArray());
+        }
+
+        public void SetValue(string key, string name, object data, string type = "string")
+        {
+            var file = KeyFile(key);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
+            values.Elements().Where(v => (string)v.Attribute("name") == name).Remove();
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", type), data));
+            values.Save(file);
+        }
+
+        public string GetValue(string key, string name)
+        {
+            var file = KeyFile(key);
+            return File.Exists(file) ? (string)XElement.Load(file).Elements().FirstOrDefault(v => (string)v.Attribute("name") == name) : null;
+        }
+
+        public bool KeyExists(string key) => Directory.Exists(Path.GetDirectoryName(KeyFile(key)));
+
+        public string Services => File.Exists(OnDisk("services.tsv")) ? File.ReadAllText(OnDisk("services.tsv")) : "";
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+        }
+    }
+}

@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+
+namespace StubInstaller.Tests
+{
+    public class RefusalTests
+    {
+        [Fact]
+        public void ArmProcessorIsRefused()
+        {
+            using (var pc = new Pc())
+            {
+                pc.SetValue(@"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "PROCESSOR_ARCHITECTURE", "ARM64");
+                var output = pc.Run("installkey=K");
+                Assert.Contains("This installer is incompatible with devices running ARM processors.", output);
+                Assert.DoesNotContain("argument 0", output);
+            }
+        }
+
+        [Fact]
+        public void NoArgumentsIsNoSupportedInstallMethod()
+        {
+            using (var pc = new Pc())
+            {
+                Assert.Contains("No supported install method detected", pc.Run());
+            }
+        }
+
+        [Fact]
+        public void UninstallUnderTamperProtectionRemovesNothing()
+        {
+            using (var pc = new Pc())
+            {
+                pc.SetValue(@"HKLM\SOFTWARE\EvroRia", "PreventStop", "1", "int");
+                Directory.CreateDirectory(pc.OnDisk(@"C:\Program Files\EvroRia\"));
+                File.WriteAllText(pc.OnDisk(@"C:\Program Files\EvroRia\EvroRiaService.exe"), "agent");
+                pc.Start("cmd", "/C", "sc.exe", "create", "EvroRiaService", "binPath=", @"C:\Program Files\EvroRia\EvroRiaService.exe", "start=", "auto");
+
+                Assert.Contains("Tamper Protection must be disabled before uninstalling", pc.Run("uninstall"));
+                Assert.True(File.Exists(pc.OnDisk(@"C:\Program Files\EvroRia\EvroRiaService.exe")));
+                Assert.Contains("EvroRiaService", pc.Services);
+                Assert.Equal("1", pc.GetValue(@"HKLM\SOFTWARE\EvroRia", "PreventStop"));
+            }
+        }
+    }
+}
