@@ -22,7 +22,10 @@ namespace Windows
             // .NET Framework names a program's domain after its file name
             var domain = AppDomain.CreateDomain(Path.GetFileName(args[0]));
             domain.DoCallBack(WindowsPatches.Apply);
-            return domain.ExecuteAssembly(Path.GetFullPath(args[0]), args.Skip(1).ToArray());
+            var exitCode = domain.ExecuteAssembly(Path.GetFullPath(args[0]), args.Skip(1).ToArray());
+            // Mono saves the domain's registry changes when their keys are finalized
+            AppDomain.Unload(domain);
+            return exitCode;
         }
     }
 }
