@@ -131,8 +131,7 @@ int iProductIndex, StringBuilder lpProductBuf);
             var szComponent = new StringBuilder(40);
             var szTempHolder = new ArrayList();
             int Result = 0;
-            int i = 1;
-            Result = MsiEnumComponents(0, szComponent);
+            int i = 0;
             while (Result == 0)
             {
                 Result = MsiEnumComponents(i++, szComponent);
