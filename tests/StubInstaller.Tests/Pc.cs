@@ -40,6 +40,7 @@ namespace StubInstaller.Tests
             info.EnvironmentVariables["PATH"] = Bin + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = OnDisk("registry");
             info.EnvironmentVariables["HOME"] = OnDisk("home");
+            info.EnvironmentVariables["LD_LIBRARY_PATH"] = Bin;
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
@@ -47,6 +48,46 @@ namespace StubInstaller.Tests
                 process.WaitForExit();
                 return output + error.Result;
             }
+        }
+
+        // runs the program's code in a domain of this process, as the Windows stand-in runs the program:
+        // in the PC's folder, on its registry, with the stand-in's patches; returns what it wrote
+        public string InProgramDomain(CrossAppDomainDelegate code)
+        {
+            var saved = new[] { "PATH", "MONO_REGISTRY_PATH", "HOME" }.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+            var directory = Environment.CurrentDirectory;
+            Environment.SetEnvironmentVariable("PATH", Bin + ":" + saved["PATH"]);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", OnDisk("registry"));
+            Environment.SetEnvironmentVariable("HOME", OnDisk("home"));
+            Environment.CurrentDirectory = Folder;
+            var domain = AppDomain.CreateDomain("StubInstaller.exe", null, new AppDomainSetup { ApplicationBase = Bin });
+            try
+            {
+                domain.DoCallBack(Windows.WindowsPatches.Apply);
+                domain.DoCallBack(CaptureOutput);
+                domain.DoCallBack(code);
+                domain.DoCallBack(KeepOutput);
+                return (string)domain.GetData("output");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.CurrentDirectory = directory;
+                foreach (var variable in saved)
+                    Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            }
+        }
+
+        private static void CaptureOutput()
+        {
+            var output = new StringWriter();
+            Console.SetOut(output);
+            AppDomain.CurrentDomain.SetData("writer", output);
+        }
+
+        private static void KeepOutput()
+        {
+            AppDomain.CurrentDomain.SetData("output", AppDomain.CurrentDomain.GetData("writer").ToString());
         }
 
         // a registry key as Mono keeps it: HKLM, HKCR and HKU under MONO_REGISTRY_PATH, HKCU under HOME
