@@ -27,6 +27,19 @@ namespace StubInstaller.Tests
         }
 
         [Fact]
+        public void InvalidUrlArgumentsAreRefused()
+        {
+            using (var pc = new Pc())
+            {
+                var output = pc.Run("apiurl=api.example", "coreurl=core.example", "proxysettingurl=ftp://proxy.example");
+                Assert.Contains("api.example is not a valid url for the API, the default URL will be used", output);
+                Assert.Contains("core.example is not a valid url for the Core API, the default URL will be used", output);
+                Assert.Contains("ProxySettingURL is invalid ftp://proxy.example", output);
+                Assert.DoesNotContain("Setting Proxy", output);
+            }
+        }
+
+        [Fact]
         public void UninstallUnderTamperProtectionRemovesNothing()
         {
             using (var pc = new Pc())
