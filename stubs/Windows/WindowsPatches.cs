@@ -1,6 +1,6 @@
 // Stand-in for what Windows gives a .NET Framework program and Mono on Linux does not: machine-level
-// environment variables (read from the registry, as Windows does), the service manager (answered
-// from ServiceTable), and Windows' splitting of a started process's command line.
+// environment variables (read from the registry, as Windows does) and whether Windows is 64-bit, the
+// service manager (answered from ServiceTable), and Windows' splitting of a started process's command line.
 using HarmonyLib;
 using Microsoft.Win32;
 using System;
@@ -32,6 +32,7 @@ namespace Windows
                 harmony.Patch(AccessTools.Method(type, method, parameters.Length > 0 ? parameters : null), new HarmonyMethod(typeof(WindowsPatches), patch));
 
             Prefix(typeof(Environment), nameof(Environment.GetEnvironmentVariable), nameof(MachineVariable), typeof(string), typeof(EnvironmentVariableTarget));
+            Prefix(typeof(Environment), "get_" + nameof(Environment.Is64BitOperatingSystem), nameof(Is64BitOperatingSystem));
             Prefix(typeof(Process), nameof(Process.Start), nameof(WindowsCommandLine), Type.EmptyTypes);
             var unix = typeof(ServiceController).Assembly.GetType("System.ServiceProcess.UnixServiceController");
             Prefix(unix, "get_ServiceName", nameof(ServiceName));
@@ -49,6 +50,13 @@ namespace Windows
                 return true;
             using (var key = Registry.LocalMachine.OpenSubKey(EnvironmentKey))
                 __result = key?.GetValue(__0) as string;
+            return false;
+        }
+
+        // a 64-bit program runs on a 32-bit Windows only where the machine says x86
+        private static bool Is64BitOperatingSystem(ref bool __result)
+        {
+            __result = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE", EnvironmentVariableTarget.Machine) != "x86";
             return false;
         }
 

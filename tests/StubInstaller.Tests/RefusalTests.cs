@@ -5,14 +5,16 @@ namespace StubInstaller.Tests
 {
     public class RefusalTests
     {
-        [Fact]
-        public void ArmProcessorIsRefused()
+        [Theory]
+        [InlineData("ARM64", "This installer is incompatible with devices running ARM processors.")]
+        [InlineData("x86", "This installer is only for x64 operating systems")]
+        public void MachinesItIsNotForAreRefused(string processorArchitecture, string refusal)
         {
             using (var pc = new Pc())
             {
-                pc.SetValue(@"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "PROCESSOR_ARCHITECTURE", "ARM64");
+                pc.SetValue(@"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\Environment", "PROCESSOR_ARCHITECTURE", processorArchitecture);
                 var output = pc.Run("installkey=K");
-                Assert.Contains("This installer is incompatible with devices running ARM processors.", output);
+                Assert.Contains(refusal, output);
                 Assert.DoesNotContain("argument 0", output);
             }
         }
