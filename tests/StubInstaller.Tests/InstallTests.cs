@@ -157,17 +157,18 @@ namespace StubInstaller.Tests
         }
 
         [Fact]
-        public void ServiceNameAndCustomValues_AreSaved()
+        public void ServiceNameCustomValuesAndInstance_AreSaved()
         {
             using (var pc = new Pc())
             {
-                pc.Run("installkey=FABRIKAMWORKSTATIONS0001", "servicename=Acme Health!", "customvalue=a:1, b:2", "apiurl=" + cloud.Url);
+                pc.Run("installkey=FABRIKAMWORKSTATIONS0001", "servicename=Acme Health!", "customvalue=a:1, b:2", "apiurl=" + cloud.Url, "instance=eu");
 
                 AssertAgentInstalled(pc, "FABRIKAMWORKSTATIONS0001", "AcmeHealth");
                 Assert.Equal("AcmeHealth", pc.GetValue(EvroRiaKey, "HealthServiceName"));
                 Assert.Equal("1", pc.GetValue(@"HKLM\SOFTWARE\EvroRia\CustomValues", "a"));
                 Assert.Equal("2", pc.GetValue(@"HKLM\SOFTWARE\EvroRia\CustomValues", "b"));
                 Assert.Equal("{\"Address\":\"proxy.fabrikam.example:8080\"}", pc.GetValue(EvroRiaKey, "ProxySetting"));
+                Assert.Equal("[{\"name\":\"" + cloud.Url + "\",\"cost\":100}]", pc.GetValue(EvroRiaKey, "APIServers"));
             }
         }
     }
