@@ -1,7 +1,8 @@
 /* Stand-in for Windows' advapi32.dll, not the real one: RegOpenKeyEx, RegQueryValueExA and
  * RegCloseKey, as RegistryService calls them, over Mono's registry files: a folder a key (Mono keeps
  * their names in lower case), its values in values.xml. HKLM, HKCR and HKU are under
- * MONO_REGISTRY_PATH, HKCU under $HOME/.mono/registry. Strings are UTF-8. */
+ * MONO_REGISTRY_PATH, HKCU under $HOME/.mono/registry. A key's handle, pointer-sized as Windows'
+ * HKEY, points to its folder's path. Strings are UTF-8. */
 #include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -13,9 +14,6 @@
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_MORE_DATA 234
-#define MAX_KEYS 256
-
-static char *open_keys[MAX_KEYS];
 
 static const char *hive_folder(uint32_t hive)
 {
@@ -28,7 +26,7 @@ static const char *hive_folder(uint32_t hive)
     return NULL;
 }
 
-int RegOpenKeyEx(uint32_t hive, const char *sub_key, int options, int desired, int *result)
+int RegOpenKeyEx(uint32_t hive, const char *sub_key, int options, int desired, char **result)
 {
     const char *folder = hive_folder(hive), *store = getenv("MONO_REGISTRY_PATH"), *home = getenv("HOME");
     char path[4096];
@@ -47,21 +45,15 @@ int RegOpenKeyEx(uint32_t hive, const char *sub_key, int options, int desired, i
     path[length] = 0;
     if (stat(path, &info) != 0 || !S_ISDIR(info.st_mode))
         return ERROR_FILE_NOT_FOUND;
-    for (int handle = 1; handle < MAX_KEYS; handle++)
-        if (!open_keys[handle]) {
-            open_keys[handle] = strdup(path);
-            *result = handle;
-            return 0;
-        }
-    return ERROR_INVALID_HANDLE;
+    *result = strdup(path);
+    return 0;
 }
 
-int RegCloseKey(int key)
+int RegCloseKey(char *key)
 {
-    if (key <= 0 || key >= MAX_KEYS || !open_keys[key])
+    if (!key)
         return ERROR_INVALID_HANDLE;
-    free(open_keys[key]);
-    open_keys[key] = NULL;
+    free(key);
     return 0;
 }
 
@@ -130,15 +122,15 @@ static size_t value_data(const char *type, char *text, unsigned char *data, int 
     return length;
 }
 
-int RegQueryValueExA(int key, const char *value_name, int reserved, int *type, char *data, int *size)
+int RegQueryValueExA(const char *key, const char *value_name, int reserved, int *type, char *data, int *size)
 {
     char path[4200], *xml;
     long file_size = 0;
     int result = ERROR_FILE_NOT_FOUND;
     (void)reserved;
-    if (key <= 0 || key >= MAX_KEYS || !open_keys[key])
+    if (!key)
         return ERROR_INVALID_HANDLE;
-    snprintf(path, sizeof path, "%s/values.xml", open_keys[key]);
+    snprintf(path, sizeof path, "%s/values.xml", key);
     FILE *f = fopen(path, "rb");
     if (!f)
         return ERROR_FILE_NOT_FOUND;

@@ -224,7 +224,7 @@ int MsiGetComponentPath(const char *product, const char *component_code, char *p
     return state;
 }
 
-int MsiSetInternalUI(int level, int *window)
+int MsiSetInternalUI(int level, void **window)
 {
     int previous = ui_level;
     (void)window;

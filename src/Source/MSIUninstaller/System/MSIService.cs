@@ -21,7 +21,7 @@ int iProductIndex, StringBuilder lpProductBuf);
         [DllImport("msi.dll")]
         public static extern int MsiConfigureProduct(string szProduct, int iInstallLevel, int eInstallState);
         [DllImport("msi.dll", SetLastError = true)]
-        public static extern int MsiSetInternalUI(INSTALLUILEVEL dwUILevel, ref int phWnd);
+        public static extern int MsiSetInternalUI(INSTALLUILEVEL dwUILevel, ref IntPtr phWnd);
 
         [DllImport("msi.dll")]
         public static extern int MsiEnumComponents(int iComponentIndex, StringBuilder lpComponentBuf);
@@ -34,7 +34,7 @@ int iProductIndex, StringBuilder lpProductBuf);
 
         public static int LogandUninstallProduct(string szProductCode)
         {
-            int InternalUI = 0;
+            IntPtr InternalUI = IntPtr.Zero;
             MsiSetInternalUI(INSTALLUILEVEL.INSTALLUILEVEL_NONE, ref InternalUI);
 
             return MsiConfigureProduct(szProductCode, (int)INSTALLLEVEL.INSTALLLEVEL_MINIMUM, (int)INSTALLSTATE.INSTALLSTATE_ABSENT);

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -13,13 +14,13 @@ namespace StubInstallerV3.MSIUninstaller.System
         }
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueExA")]
-        public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, out int lpType, StringBuilder lpData, ref int lpcbData);
+        public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, out int lpType, StringBuilder lpData, ref int lpcbData);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        public static extern int RegOpenKeyEx(RegistryHive hKey, string subKey, int ulOptions, int samDesired, out int phkResult);
+        public static extern int RegOpenKeyEx(RegistryHive hKey, string subKey, int ulOptions, int samDesired, out IntPtr phkResult);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern int RegCloseKey(int hKey);
+        public static extern int RegCloseKey(IntPtr hKey);
 
         private static RegistryHive RegHive(string szRegHive)
         {
@@ -69,7 +70,7 @@ namespace StubInstallerV3.MSIUninstaller.System
 
         public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow = 0)
         {
-            int num = 0;
+            IntPtr num = IntPtr.Zero;
             int lpType = 0;
             int lpcbData = 0;
             string result = "NA";
