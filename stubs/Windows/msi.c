@@ -2,7 +2,8 @@
  * product store in plain files, one a product, in the folder msi/ of the working folder. A product's
  * file has Name=Value lines: ProductCode, ProductName, ProductVersion, AssignmentType, UpgradeCode,
  * PackageMissing=yes where its installer package is gone, and a line Component=CODE<tab>KEYPATH for
- * each component, its key path a file or a registry path such as 02:\SOFTWARE\...\Value.
+ * each component, its key path a file or a registry path such as 02:\SOFTWARE\...\Value. A file
+ * without a ProductCode is a corrupt registration: an enumeration that reaches it fails (1610).
  * Strings are UTF-8, but for the functions declared with CharSet.Unicode (UTF-16). */
 #include <dirent.h>
 #include <stdint.h>
@@ -16,6 +17,7 @@
 #define MAX_PRODUCTS 256
 #define ERROR_NO_MORE_ITEMS 259
 #define ERROR_MORE_DATA 234
+#define ERROR_BAD_CONFIGURATION 1610
 #define ERROR_UNKNOWN_PRODUCT 1605
 #define ERROR_UNKNOWN_PROPERTY 1608
 #define ERROR_INSTALL_SOURCE_ABSENT 1612
@@ -130,11 +132,13 @@ static void to_utf16(const char *text, uint16_t *wide)
 /* the answer of an enumeration: the index-th product for which match() holds */
 static int enum_products(int index, int (*match)(const char *text, const char *arg), const char *arg, char *code)
 {
-    char *files[MAX_PRODUCTS], *texts[MAX_PRODUCTS];
+    char *files[MAX_PRODUCTS], *texts[MAX_PRODUCTS], own[64];
     int count = load_products(files, texts), result = ERROR_NO_MORE_ITEMS;
-    for (int i = 0; i < count && result != 0; i++)
-        if (match(texts[i], arg) && index-- == 0 && field(texts[i], "ProductCode", 0, code, 39))
-            result = 0;
+    for (int i = 0; i < count && result == ERROR_NO_MORE_ITEMS; i++)
+        if (!field(texts[i], "ProductCode", 0, own, sizeof own))
+            result = ERROR_BAD_CONFIGURATION;
+        else if (match(texts[i], arg) && index-- == 0)
+            result = 0, snprintf(code, 39, "%s", own);
     free_products(files, texts, count);
     return result;
 }

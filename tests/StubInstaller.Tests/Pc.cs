@@ -44,9 +44,10 @@ namespace StubInstaller.Tests
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output + error.Result;
+                var output = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(120000))
+                    process.Kill();
+                return output.Result + error.Result;
             }
         }
 

@@ -49,6 +49,7 @@ namespace StubInstaller.Tests
             using (var pc = new Pc())
             {
                 InstallAgent(pc);
+                File.WriteAllText(pc.OnDisk(@"msi/zz-corrupt"), "ProductName=Corrupt registration\n");
 
                 var output = pc.Run("uninstall", "apiurl=" + cloud.Url);
 

@@ -99,7 +99,7 @@ int iProductIndex, StringBuilder lpProductBuf);
             var szProductCode = new StringBuilder(39);
             string szTempHolder = "";
             ArrayList alAllProductCodes = new ArrayList();
-            while (Result != 259)
+            while (Result == 0)
             {
                 Result = MsiEnumProducts(i++, szProductCode);
                 if (Result == 0)
@@ -148,7 +148,7 @@ int iProductIndex, StringBuilder lpProductBuf);
             int j = 0;
             while (!Shared)
             {
-                if (i == 259) break;
+                if (i != 0) break;
                 szProductBuf.Remove(0, szProductBuf.Length);
                 i = MsiEnumClients(szComponent, j, szProductBuf);
                 if (i == 0 && szProductCode != szProductBuf.ToString())
