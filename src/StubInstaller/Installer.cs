@@ -255,7 +255,7 @@ namespace StubInstaller
                         }
                     }
                 }
-                else
+                else if (filename.Length - filename.IndexOf("_") > 24)
                 {
                     installKey = filename.Substring(filename.IndexOf("_") + 1, 24);
                 }
@@ -1015,12 +1015,20 @@ namespace StubInstaller
         {
             var versionUrl = APIUrl + "/getgroupkey.ashx";
             string groupKey = "";
-            using (WebClient client = new WebClient())
+            var results = "";
+            try
             {
-                client.Headers.Add("InstallKey", installKey);
-                groupKey = client.DownloadString(versionUrl);
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers.Add("InstallKey", installKey);
+                    results = client.DownloadString(versionUrl);
+                }
             }
-            using (StringReader reader = new StringReader(groupKey))
+            catch (Exception ex)
+            {
+                Console.WriteLine("Failed to get version: " + ex.Message);
+            }
+            using (StringReader reader = new StringReader(results))
             {
                 string line;
                 while ((line = reader.ReadLine()) != null)

@@ -44,6 +44,7 @@ namespace StubInstaller.Tests
             using (var pc = new Pc())
             {
                 Assert.Contains("Invalid group key provided", pc.Run("installkey=UNKNOWNGROUPKEY000000001", "apiurl=" + cloud.Url));
+                Assert.Contains("Invalid group key provided", pc.Run("installkey=" + CloudStandIn.ContosoWorkstations, "apiurl=" + cloud.Url + "missing/"));
                 Assert.Equal("", pc.Services);
                 Assert.False(File.Exists(pc.OnDisk(@"C:\Program Files\EvroRia\EvroRiaService.exe")));
             }

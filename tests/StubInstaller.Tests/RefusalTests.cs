@@ -25,6 +25,7 @@ namespace StubInstaller.Tests
             using (var pc = new Pc())
             {
                 Assert.Contains("No supported install method detected", pc.Run());
+                Assert.Contains("No supported install method detected", pc.RunAs("StubInstaller_copy.exe"));
             }
         }
 
