@@ -12,6 +12,7 @@ namespace StubInstaller.Tests
         private const string PackedRemediatorCode = "ED0C0E2B111122243833494455556666";
         private const string InstallerProducts = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\";
         private const string UninstallEntry = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\EvroRia";
+        private const string AgentUninstallEntry = @"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\AgentSetup";
         private readonly CloudStandIn cloud;
 
         public UninstallTests(CloudStandIn cloud)
@@ -21,7 +22,7 @@ namespace StubInstaller.Tests
 
         // the agent as installed: an "EvroRia ..." MSI product, and one under the v6 upgrade code whose
         // package is missing, each with a file and a registry value as components; its services,
-        // uninstall entry and portal computer
+        // uninstall entries (the product's under another name than its own) and portal computer
         private static void InstallAgent(Pc pc)
         {
             Directory.CreateDirectory(pc.OnDisk("msi"));
@@ -38,6 +39,8 @@ namespace StubInstaller.Tests
             pc.SetValue(@"HKCR\Installer\Products\" + PackedRemediatorCode, "ProductName", "Agent Remediator");
             pc.SetValue(UninstallEntry, "DisplayName", "EvroRia");
             pc.SetValue(UninstallEntry, "UninstallString", @"C:\Program Files\EvroRia\StubInstaller.exe uninstall");
+            pc.SetValue(AgentUninstallEntry, "DisplayName", "EvroRia Agent");
+            pc.SetValue(AgentUninstallEntry, "Publisher", "EvroRia");
             pc.SetValue(@"HKLM\SOFTWARE\EvroRia", "ComputerId", "2f6a9c1e-1111-4b9b-9c1e-000000000001");
             pc.SetValue(@"HKLM\SOFTWARE\EvroRia", "ComputerAuthKey", "COMPUTER-AUTH-KEY-0001");
             File.WriteAllText(pc.OnDisk("services.tsv"), "EvroRiaDriver\tkernel\tdemand\tRunning\t\nEvroRiaService\town\tauto\tRunning\t\nHealthTLService\town\tdelayed-auto\tRunning\t\n");
@@ -63,6 +66,8 @@ namespace StubInstaller.Tests
                 Assert.False(pc.KeyExists(@"HKCR\Installer\Products\" + PackedRemediatorCode));
                 Assert.Null(pc.GetValue(UninstallEntry, "DisplayName"));
                 Assert.Null(pc.GetValue(UninstallEntry, "UninstallString"));
+                Assert.Null(pc.GetValue(AgentUninstallEntry, "DisplayName"));
+                Assert.Null(pc.GetValue(AgentUninstallEntry, "Publisher"));
                 Assert.Equal("", pc.Services);
                 Assert.Contains("POST //removecomputer.ashx?computerid=2f6a9c1e-1111-4b9b-9c1e-000000000001 -> 200", cloud.Requests);
                 Assert.False(pc.KeyExists(@"HKLM\SOFTWARE\EvroRia"));

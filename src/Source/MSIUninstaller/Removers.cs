@@ -431,11 +431,12 @@ namespace StubInstallerV3.MSIUninstaller
                     foreach (var subkeyName in key.GetSubKeyNames())
                     {
                         var Skey = subkeyName ?? "";
-                        if (key.OpenSubKey(Skey) != null)
+                        using var subkey = key.OpenSubKey(Skey);
+                        if (subkey != null)
                         {
-                            if ((string)key.GetValue("DisplayName", "") == ProductName)
+                            if ((string)subkey.GetValue("DisplayName", "") == ProductName)
                             {
-                                return ShimRegistryCollection(subkeyName);
+                                return ShimRegistryCollection(@"HKLM:\" + ARPUninstall + subkeyName);
                             }
                         }
                     }
