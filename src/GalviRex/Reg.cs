@@ -50,11 +50,11 @@ namespace StubInstaller
         {
             try
             {
-                using (RegistryKey registryKey = RegistryKey.OpenBaseKey(registryHive, GetRegistryView()).OpenSubKey(key, true))
+                using (RegistryKey registryKey = RegistryKey.OpenBaseKey(registryHive, GetRegistryView()).OpenSubKey(key, false))
                 {
                     if (registryKey != null)
                     {
-                        return registryKey.GetValue(subKey, string.Empty) ?? defaultValue;
+                        return registryKey.GetValue(subKey, defaultValue) ?? defaultValue;
                     }
                     return defaultValue;
                 }
