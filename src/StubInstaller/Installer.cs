@@ -587,7 +587,7 @@ namespace StubInstaller
                     if (cValue.Contains(":"))
                     {
                         var customName = cValue.Split(':')[0].Trim();
-                        var customValue2 = cValue.Split(':')[1].Trim();
+                        var customValue2 = cValue.Substring(cValue.IndexOf(':') + 1).Trim();
                         //save to the registry
                         try
                         {
@@ -1095,7 +1095,7 @@ namespace StubInstaller
 
         public static ClientProvisionGroup ProvisionClient(string authkey, string email, string companyName, string timeZone, string groupName)
         {
-            var results = APIUrl + "/api/ClientProvision?email=" + email;
+            var results = APIUrl + "/api/ClientProvision?email=" + Uri.EscapeDataString(email);
 
             ClientProvisionGroup organisationInfo = null;
             try
@@ -1553,17 +1553,17 @@ namespace StubInstaller
 
             try
             {
-                ver.Major = Convert.ToInt32(versionURL[0]);
+                ver.Major = Convert.ToInt32(versionURL[0].ToString());
             }
             catch { }
             try
             {
-                ver.Minor = Convert.ToInt32(versionURL[1]);
+                ver.Minor = Convert.ToInt32(versionURL[1].ToString());
             }
             catch { }
             try
             {
-                ver.Revision = Convert.ToInt32(versionURL[2]);
+                ver.Revision = Convert.ToInt32(versionURL[2].ToString());
             }
             catch { }
             return ver;
@@ -1893,13 +1893,13 @@ namespace StubInstaller
             var locMach_BAMState_W_PathPair = GetEvroRiaPathToDelete(RegistryHive.LocalMachine, $@"SYSTEM\ControlSet001\Services\bam\State\UserSettings\{userSID}", true);
             if (!locMach_BAMState_W_PathPair.Equals(default(KeyValuePair<string, List<string>>)))
             {
-                keyNameToSubKeyName.Add(locMach_BAMState_W_PathPair.Key, locMach_BAMState_W_PathPair.Value);
+                currKeyNameToSubKeyName.Add(locMach_BAMState_W_PathPair.Key, locMach_BAMState_W_PathPair.Value);
             }
 
             var locMach_BAMState_No_W_PathPair = GetEvroRiaPathToDelete(RegistryHive.LocalMachine, $@"SYSTEM\CurrentControlSet\Services\bam\State\UserSettings\{userSID}", true);
             if (!locMach_BAMState_No_W_PathPair.Equals(default(KeyValuePair<string, List<string>>)))
             {
-                keyNameToSubKeyName.Add(locMach_BAMState_No_W_PathPair.Key, locMach_BAMState_No_W_PathPair.Value);
+                currKeyNameToSubKeyName.Add(locMach_BAMState_No_W_PathPair.Key, locMach_BAMState_No_W_PathPair.Value);
             }
 
 

@@ -97,7 +97,7 @@ namespace StubInstallerV3.MSIUninstaller
                              /* logged used as a check to see if Inno was able to succssfully run msiuninstall*/
                 else
                     res = MSIService.LogandUninstallProduct(productCode);
-                string DateTimeRun = DateTime.Now.ToString("0:yyyy.MM.dd.HH.mm.ss");
+                string DateTimeRun = DateTime.Now.ToString("yyyy.MM.dd.HH.mm.ss");
                 if (res == 0)
                 {
                     //res ==  0 indicates MSI uninstall was sucessfull, run a clean up to clean files etc. 
@@ -166,7 +166,7 @@ namespace StubInstallerV3.MSIUninstaller
                             sb.AppendFormat("{0:X2}", hex);
                         }
                         sb.Append(@"\InstallProperties");
-                        RegistryKey key = Registry.LocalMachine.OpenSubKey(sb.ToString().Replace("{", "").Replace("}", ""));
+                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(sb.ToString().Replace("{", "").Replace("}", ""));
                         if (key != null)
                         {
                             String valueName = "DisplayName";

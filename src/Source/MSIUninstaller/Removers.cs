@@ -35,7 +35,8 @@ namespace StubInstallerV3.MSIUninstaller
                             foreach (var name in rootKey.GetSubKeyNames())
                             {
                                 var subkeyName = name + @"\Products\" + CompressedCode;
-                                if (rootKey.OpenSubKey(subkeyName) != null)
+                                using var subkey = rootKey.OpenSubKey(subkeyName);
+                                if (subkey != null)
                                 {
                                     Log.Info("deleting HKLM:" + key + subkeyName);
 
@@ -52,7 +53,8 @@ namespace StubInstallerV3.MSIUninstaller
                         if (rootKey != null)
                         {
                             string subkeyName = CompressedCode;
-                            if (rootKey.OpenSubKey(subkeyName) != null)
+                            using var subkey = rootKey.OpenSubKey(subkeyName);
+                            if (subkey != null)
                             {
                                 Log.Info("deleting HKCR:" + key + subkeyName);
 
@@ -68,7 +70,8 @@ namespace StubInstallerV3.MSIUninstaller
                         if (rootKey != null)
                         {
                             string subkeyName = CompressedCode;
-                            if (rootKey.OpenSubKey(subkeyName) != null)
+                            using var subkey = rootKey.OpenSubKey(subkeyName);
+                            if (subkey != null)
                             {
                                 Log.Info("deleting HKCU:" + key + subkeyName);
 
@@ -120,7 +123,7 @@ namespace StubInstallerV3.MSIUninstaller
                 {
                     if (!string.IsNullOrEmpty(item) && item.Length > 2)
                     {
-                        if (!item.Substring(0, 1).All(char.IsNumber))
+                        if (!item.Substring(0, 1).All(char.IsNumber) && !item.StartsWith("-1"))
                         {
                             var FileDestination = @"$DirectoryPath\FileBackup\" + item.Replace(":", "");
                             if (PowerShell.TestPath(item))
@@ -155,13 +158,13 @@ namespace StubInstallerV3.MSIUninstaller
                         switch (keyType)
                         {
                             case "0":
-                                Item = Item.Replace(@"21:", @"HKCU:");
+                                Item = Item.Replace(@"-1:", @"HKCU:");
                                 break;
                             case "1":
-                                Item = Item.Replace(@"02:", @"HKLM:");
+                                Item = Item.Replace(@"-1:", @"HKLM:");
                                 break;
                             default:
-                                Item = Item.Replace(@"02:", @"HKLM:");
+                                Item = Item.Replace(@"-1:", @"HKLM:");
                                 break;
                         }
                         break;
@@ -293,7 +296,7 @@ namespace StubInstallerV3.MSIUninstaller
                                     var RegvalueItem = MValues[i];
                                     RegData = RegData + RegvalueItem + ";";
                                 }
-                                RegData = RegData.Substring(0, RegData.Length - 1);
+                                RegData = RegData.Substring(0, Math.Max(0, RegData.Length - 1));
                                 break;
                             case "Binary":
                                 byte[] BValues = (byte[])key.GetValue(RegValue);
@@ -302,7 +305,7 @@ namespace StubInstallerV3.MSIUninstaller
                                     var RegvalueItem = BValues[i];
                                     RegData = RegData + RegvalueItem + ",";
                                 }
-                                RegData = RegData.Substring(0, RegData.Length - 1);
+                                RegData = RegData.Substring(0, Math.Max(0, RegData.Length - 1));
                                 break;
                             default:
                                 //for all other types just try to cast them

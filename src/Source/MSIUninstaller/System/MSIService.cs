@@ -118,10 +118,11 @@ int iProductIndex, StringBuilder lpProductBuf);
             foreach (string s in GetComponentList())
             {
                 buffer = 1024;
+                TempString.Clear();
                 var Message = MsiGetComponentPath(szProductCode, s, TempString, ref buffer);
                 var TempString2 = TempString.ToString().ToLower();
                 if (TempString2 == "") TempString2 = "123NA123"; //set value so can use it in in the evaluation line below.
-                if (Message != -1 && TempString2 != @"123NA123" && TempString2.IndexOf("\\", TempString2.Length - 1, 1) == -1 && !SharedComponents(s, szProductCode))
+                if (Message >= 0 && TempString2 != @"123NA123" && TempString2.IndexOf("\\", TempString2.Length - 1, 1) == -1 && !SharedComponents(s, szProductCode))
                     ComponentList.Add(TempString.ToString());
             }
             return ComponentList;

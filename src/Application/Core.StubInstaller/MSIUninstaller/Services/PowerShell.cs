@@ -11,7 +11,7 @@ namespace StubInstallerV3.MSIUninstaller.Services
             try
             {
                 Log.Info(">> Executing: " + commandPath + " " + commandArguments);
-                Process process = new()
+                using Process process = new()
                 {
                     StartInfo = new ProcessStartInfo
                     {
