@@ -220,7 +220,7 @@ namespace StubInstaller
             var customValue = new List<string>();
 
             // EvroRia Service Exists
-            var libExists = DoesServiceExist("EvroRiaService");
+            var serviceExists = DoesServiceExist("EvroRiaService");
             // EvroRia Driver Exists
             var driverExists = DoesServiceExist("EvroRiaDriver");
             // EvroRia Health Service Exists
@@ -533,7 +533,7 @@ namespace StubInstaller
             }
 
             Console.WriteLine("Group key: " + installKey);
-            if (libExists)
+            if (serviceExists)
             {
                 Console.WriteLine("Service Already Installed");
                 InstallHealthService();
@@ -618,7 +618,7 @@ namespace StubInstaller
             }
 
 
-            if (libExists)
+            if (serviceExists)
             {
                 var serviceStatus = GetServiceStatus("EvroRiaService");
                 //The service is already installed and running
@@ -635,16 +635,16 @@ namespace StubInstaller
                     {
                         // The service failed to start so remove it and install again
                         DeleteService("EvroRiaService", false);
-                        libExists = DoesServiceExist("EvroRiaService");
+                        serviceExists = DoesServiceExist("EvroRiaService");
                         //the service stil exists and is still not running
-                        if (libExists && File.Exists(AppPaths.ServicePath))
+                        if (serviceExists && File.Exists(AppPaths.ServicePath))
                         {
                             Console.WriteLine("EvroRiaService already installed but failed to start");
                             serviceFailedToStart = true;
                         }
                         else
                         {
-                            libExists = false;
+                            serviceExists = false;
                         }
                     }
                     else
@@ -743,7 +743,7 @@ namespace StubInstaller
                 catch { }
                 InstallEvroRiaDriver(version);
             }
-            if (!libExists)
+            if (!serviceExists)
             {
                 InstallEvroRiaService(version);
             }

@@ -14,7 +14,7 @@ namespace StubInstallerV3.MSIUninstaller
         {
             try
             {
-                if (!IsAdministrationRules())
+                if (!IsAdministrator())
                 {
                     Log.Info("Doesn't have admin privilege");
                     return;
@@ -84,7 +84,7 @@ namespace StubInstallerV3.MSIUninstaller
                 Cache.Clear();
 
                 /* run as admin */
-                if (!IsAdministrationRules())
+                if (!IsAdministrator())
                 {
                     Log.Info("Doesn't have admin privilege");
                     return;
@@ -120,7 +120,7 @@ namespace StubInstallerV3.MSIUninstaller
             Log.Info("Product uninstall Completed for " + productName + " - " + productCode);
 
         }
-        public static bool IsAdministrationRules()
+        public static bool IsAdministrator()
         {
             try
             {
@@ -142,7 +142,7 @@ namespace StubInstallerV3.MSIUninstaller
                 int valueSize = sbBuffer.Capacity;
                 sbBuffer.Length = 0; // reset any existing txt value
                 int er = MSIService.MsiGetProductInfo(productCode, propertyName, sbBuffer, ref valueSize);
-                if (er == 234)
+                if (er == MSIServiceResult.ErrorMoreData)
                 {
                     valueSize++;
                     sbBuffer.EnsureCapacity(valueSize);
@@ -150,18 +150,18 @@ namespace StubInstallerV3.MSIUninstaller
                 }
 
                 /* extra portion to add support for ZeroConfig products */
-                if (er == 1605 || er == 1608)
+                if (er == MSIServiceResult.ErrorUnknownProduct || er == MSIServiceResult.ErrorUnknownProperty)
                 {
                     if (string.Compare(propertyName, "ProductVersion", StringComparison.Ordinal) == 0 || string.Compare(propertyName, "ProductName", StringComparison.Ordinal) == 0)
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.Append(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\");
                         Guid guid = new Guid(productCode);
-                        byte[] adv2a = guid.ToByteArray();
+                        byte[] guidBytes = guid.ToByteArray();
 
-                        for (int i = 0; i < adv2a.Length; i++)
+                        for (int i = 0; i < guidBytes.Length; i++)
                         {
-                            byte b = adv2a[i];
+                            byte b = guidBytes[i];
                             int hex = ((b & 0x0f) << 4) + ((b & 0xf0) >> 4);
                             sb.AppendFormat("{0:X2}", hex);
                         }

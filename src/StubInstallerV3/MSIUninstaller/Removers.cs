@@ -433,8 +433,7 @@ namespace StubInstallerV3.MSIUninstaller
                 {
                     foreach (var subkeyName in key.GetSubKeyNames())
                     {
-                        var Skey = subkeyName ?? "";
-                        using var subkey = key.OpenSubKey(Skey);
+                        using var subkey = key.OpenSubKey(subkeyName);
                         if (subkey != null)
                         {
                             if ((string)subkey.GetValue("DisplayName", "") == ProductName)

@@ -97,15 +97,13 @@ int iProductIndex, StringBuilder lpProductBuf);
             int i = 0;
 
             var szProductCode = new StringBuilder(39);
-            string szTempHolder = "";
             ArrayList alAllProductCodes = new ArrayList();
             while (Result == 0)
             {
                 Result = MsiEnumProducts(i++, szProductCode);
                 if (Result == 0)
                 {
-                    szTempHolder = szProductCode.ToString();
-                    alAllProductCodes.Add(szTempHolder);
+                    alAllProductCodes.Add(szProductCode.ToString());
                 }
             }
             return alAllProductCodes;

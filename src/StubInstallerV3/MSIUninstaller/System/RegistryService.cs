@@ -70,46 +70,46 @@ namespace StubInstallerV3.MSIUninstaller.System
 
         public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow = 0)
         {
-            IntPtr num = IntPtr.Zero;
+            IntPtr hKey = IntPtr.Zero;
             int lpType = 0;
             int lpcbData = 0;
             string result = "NA";
-            int num2 = RegOpenKeyEx(RegHive(szHive), szRegRoot, 0, 131097 | iWow, out num);
-            if (num2 == 0)
+            int openResult = RegOpenKeyEx(RegHive(szHive), szRegRoot, 0, (int)RegistryRights.ReadKey | iWow, out hKey);
+            if (openResult == 0)
             {
-                int num3 = 10;
-                int num4 = 0;
-                bool flag = false;
-                while (!flag)
+                int bufferSize = 10;
+                int queryResult = 0;
+                bool done = false;
+                while (!done)
                 {
-                    StringBuilder stringBuilder = new StringBuilder(num3);
-                    lpcbData = num3;
+                    StringBuilder stringBuilder = new StringBuilder(bufferSize);
+                    lpcbData = bufferSize;
                     try
                     {
-                        num4 = RegQueryValueEx(num, szRegValue, 0, out lpType, stringBuilder, ref lpcbData);
+                        queryResult = RegQueryValueEx(hKey, szRegValue, 0, out lpType, stringBuilder, ref lpcbData);
                     }
                     catch { }
 
-                    if (num4 == 234)
+                    if (queryResult == MSIServiceResult.ErrorMoreData)
                     {
-                        num3++;
+                        bufferSize++;
                         continue;
                     }
 
-                    if (num4 == 0)
+                    if (queryResult == 0)
                     {
                         stringBuilder.ToString();
                         result = RegValueType(lpType);
-                        flag = true;
+                        done = true;
                         stringBuilder.Remove(0, stringBuilder.Length);
                         continue;
                     }
 
-                    flag = true;
+                    done = true;
                     stringBuilder.Remove(0, stringBuilder.Length);
                 }
 
-                RegCloseKey(num);
+                RegCloseKey(hKey);
             }
 
             return result;
